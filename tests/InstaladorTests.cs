@@ -7,7 +7,8 @@ using System.Windows.Forms;
 using Microsoft.Win32;
 using Xunit;
 
-// The install test changes this process's environment: the tests run one at a time.
+// The uninstaller ends every agent process on the machine, and the install test changes this process's
+// environment: the tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace NexusInstaller.Tests
@@ -26,8 +27,15 @@ namespace NexusInstaller.Tests
         string Home => Path.Combine(raiz, "home");
         string Desktop => Path.Combine(Home, "Desktop");
         string MenuIniciar => Path.Combine(raiz, "Empresa Modelo"); // Mono's SpecialFolder.Programs is "": the working folder
+        string[] Hives => new[] { Path.Combine(Registro, "LocalMachine"), Path.Combine(Home, ".mono/registry/CurrentUser") };
 
-        public void Dispose() => Directory.Delete(raiz, true);
+        Process agente;
+
+        public void Dispose()
+        {
+            if (agente != null && !agente.HasExited) agente.Kill();
+            Directory.Delete(raiz, true);
+        }
 
         [Fact]
         public void Instalar_CriaTudoQueODesinstaladorRemoveEIniciaOAgente()
@@ -87,6 +95,74 @@ namespace NexusInstaller.Tests
             }
             Assert.False(Directory.Exists(Estado));
             Assert.False(Directory.Exists(Registro));
+        }
+
+        [Theory]
+        [InlineData("NexusInstaller.exe", " /UNINSTALL", "-s")]
+        [InlineData("Desinstalador-Nexus.exe", "-s")]
+        public void DesinstalacaoSilenciosa_RemoveTudoEAPastaDoAgente(string executavel, params string[] argumentos)
+        {
+            string pasta = Instalado(executavel);
+            Assert.Equal(0, Terminar(Iniciar(Path.Combine(pasta, executavel), string.Join(" ", argumentos.Select(a => $"\"{a}\"")), Stubs + ":/usr/bin:/bin"), 30000));
+            Assert.True(agente.WaitForExit(5000));
+            Assert.Empty(Arquivos(Path.Combine(Estado, "tasks")));
+            Assert.Empty(Arquivos(Path.Combine(Estado, "rules")));
+            AssertDesinstalado();
+            var prazo = DateTime.Now.AddSeconds(10);
+            while (Directory.Exists(pasta) && DateTime.Now < prazo) System.Threading.Thread.Sleep(200);
+            Assert.False(Directory.Exists(pasta));
+        }
+
+        [Fact]
+        public void Desinstalacao_PassoQueFalhaNaoImpedeOsOutros()
+        {
+            string pasta = Instalado("NexusInstaller.exe");
+            Assert.Equal(0, Terminar(Iniciar(Path.Combine(pasta, "NexusInstaller.exe"), "/desinstalar /quiet", "/usr/bin:/bin"), 30000));
+            AssertDesinstalado();
+        }
+
+        void AssertDesinstalado()
+        {
+            foreach (var hive in Hives)
+            {
+                Assert.DoesNotContain("name=", File.ReadAllText(Path.Combine(PastaMono(hive, Run), "values.xml")));
+                Assert.False(Directory.Exists(PastaMono(hive, Uninstall)));
+            }
+            Assert.Empty(Arquivos(Desktop));
+            Assert.False(Directory.Exists(MenuIniciar));
+        }
+
+        // Lays down what an install leaves, through the stand-ins and the Mono registry's own files,
+        // and starts the agent stand-in from the agent folder.
+        string Instalado(string executavel)
+        {
+            string pasta = Directory.CreateDirectory(Path.Combine(raiz, "agente")).FullName;
+            foreach (var arquivo in new[] { "NexusInstaller.exe", "NexusRemoteAgent.exe" })
+                File.Copy(Path.Combine(Bin, arquivo), Path.Combine(pasta, arquivo == "NexusInstaller.exe" ? executavel : arquivo));
+            foreach (var comando in new[] {
+                "schtasks /create /tn NexusAgent_Startup /f", "schtasks /create /tn NexusAgentWatchdog /f",
+                "netsh advfirewall firewall add rule \"name=AlnoLor Remote Agent Port 8090\"",
+                "netsh advfirewall firewall add rule \"name=AlnoLor Remote Agent App\"" })
+                Assert.Equal(0, Terminar(Iniciar(Path.Combine(Stubs, comando.Split(' ')[0]), comando.Substring(comando.IndexOf(' ') + 1), Stubs + ":/usr/bin:/bin"), 5000));
+            foreach (var hive in Hives)
+            {
+                ValoresMono(hive, Run, "NexusRemoteAgent", "NexusWatchdog", "MIRINIARemoteAgent");
+                ValoresMono(hive, Uninstall, "DisplayName");
+            }
+            foreach (var destino in new[] { Directory.CreateDirectory(Desktop).FullName, Directory.CreateDirectory(MenuIniciar).FullName })
+                foreach (var atalho in Atalhos)
+                    File.Copy(Path.Combine(Bin, atalho), Path.Combine(destino, atalho));
+            agente = Process.Start(Path.Combine(pasta, "NexusRemoteAgent.exe"));
+            return pasta;
+        }
+
+        static string PastaMono(string hive, string chave) => Path.Combine(hive, chave.ToLower().Replace('\\', '/'));
+
+        static void ValoresMono(string hive, string chave, params string[] nomes)
+        {
+            string pasta = Directory.CreateDirectory(PastaMono(hive, chave)).FullName;
+            File.WriteAllText(Path.Combine(pasta, "values.xml"),
+                "<values>" + string.Concat(nomes.Select(n => $"<value name=\"{n}\" type=\"string\">x</value>")) + "</values>");
         }
 
         Process Iniciar(string arquivo, string argumentos, string path)
