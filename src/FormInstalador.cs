@@ -19,7 +19,7 @@ namespace NexusInstaller
             StartPosition = FormStartPosition.CenterScreen;
             BackColor = Color.White;
 
-            lblStatus = new Label { Location = new Point(20, 190), Size = new Size(480, 40) };
+            lblStatus = new Label { Location = new Point(20, 150), Size = new Size(480, 75) };
             var btnInstalar = new Button { Text = "Instalar", Location = new Point(400, 235), Size = new Size(100, 30) };
             btnInstalar.Click += (s, e) => Instalar();
             Controls.Add(lblStatus);
