@@ -38,7 +38,7 @@ namespace NexusInstaller.Tests
         }
 
         [Fact]
-        public void Instalar_CriaTudoQueODesinstaladorRemoveEIniciaOAgente()
+        public void Instalar_CriaTudoQueODesinstaladorRemoveEIniciaOAgenteOuMostraOErro()
         {
             string anterior = Environment.CurrentDirectory;
             Environment.SetEnvironmentVariable("PATH", Stubs + ":" + Environment.GetEnvironmentVariable("PATH"));
@@ -47,14 +47,20 @@ namespace NexusInstaller.Tests
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", Directory.CreateDirectory(Desktop).FullName);
             Environment.CurrentDirectory = raiz;
             var antes = Process.GetProcessesByName("NexusRemoteAgent").Select(p => p.Id).ToList();
-            string status;
+            string erro, status;
+            string agente = Path.Combine(Bin, "NexusRemoteAgent.exe");
             try
             {
                 using (var form = new FormInstalador())
                 {
                     form.Show();
-                    form.Controls.OfType<Button>().Single().PerformClick();
-                    status = form.Controls.OfType<Label>().Single().Text;
+                    var instalar = form.Controls.OfType<Button>().Single();
+                    var linha = form.Controls.OfType<Label>().Single();
+                    File.Move(agente, agente + ".fora");
+                    try { instalar.PerformClick(); } finally { File.Move(agente + ".fora", agente); }
+                    erro = linha.Text;
+                    instalar.PerformClick();
+                    status = linha.Text;
                 }
             }
             finally
@@ -64,6 +70,7 @@ namespace NexusInstaller.Tests
             var novos = Process.GetProcessesByName("NexusRemoteAgent").Where(p => !antes.Contains(p.Id)).ToList();
             novos.ForEach(p => p.Kill());
 
+            Assert.StartsWith("Erro durante a instalação: ", erro);
             Assert.Equal("O Empresa Modelo Agent foi instalado com sucesso.", status);
             Assert.NotEmpty(novos);
             Assert.Equal(new[] { "NexusAgentWatchdog", "NexusAgent_Startup" }, Arquivos(Path.Combine(Estado, "tasks")));
