@@ -17,6 +17,7 @@ namespace NexusInstaller.Tests
     {
         static readonly string Bin = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('/');
         static readonly string Stubs = Path.GetFullPath(Path.Combine(Bin, "../../../../stubs"));
+        static readonly string PathComStubs = Stubs + ":/usr/bin:/bin";
         static readonly string[] Atalhos = { "Abrir Chamado T.I (Web).url", "Abrir Chamado T.I.lnk" };
         const string Run = @"Software\Microsoft\Windows\CurrentVersion\Run";
         const string Uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\MIRINIARemoteAgent";
@@ -89,7 +90,7 @@ namespace NexusInstaller.Tests
         [Fact]
         public void Screenshot_SalvaAJanelaPintadaSemInstalarNada()
         {
-            Assert.Equal(0, Terminar(Iniciar(Path.Combine(Bin, "NexusInstaller.exe"), "/screenshot", Stubs + ":/usr/bin:/bin"), 60000));
+            Assert.Equal(0, Terminar(Iniciar(Path.Combine(Bin, "NexusInstaller.exe"), "/screenshot", PathComStubs), 60000));
 
             string png = Arquivos(raiz).Single();
             Assert.Equal(@"C:\Users\usuario\.gemini\antigravity\brain\b4abb51b-fbb2-420c-a6aa-a19611eabd12\installer_preview.png", png);
@@ -110,7 +111,7 @@ namespace NexusInstaller.Tests
         public void DesinstalacaoSilenciosa_RemoveTudoEAPastaDoAgente(string executavel, params string[] argumentos)
         {
             string pasta = Instalado(executavel);
-            Assert.Equal(0, Terminar(Iniciar(Path.Combine(pasta, executavel), string.Join(" ", argumentos.Select(a => $"\"{a}\"")), Stubs + ":/usr/bin:/bin"), 30000));
+            Assert.Equal(0, Terminar(Iniciar(Path.Combine(pasta, executavel), string.Join(" ", argumentos.Select(a => $"\"{a}\"")), PathComStubs), 30000));
             Assert.True(agente.WaitForExit(5000));
             Assert.Empty(Arquivos(Path.Combine(Estado, "tasks")));
             Assert.Empty(Arquivos(Path.Combine(Estado, "rules")));
@@ -144,13 +145,13 @@ namespace NexusInstaller.Tests
         string Instalado(string executavel)
         {
             string pasta = Directory.CreateDirectory(Path.Combine(raiz, "agente")).FullName;
-            foreach (var arquivo in new[] { "NexusInstaller.exe", "NexusRemoteAgent.exe" })
-                File.Copy(Path.Combine(Bin, arquivo), Path.Combine(pasta, arquivo == "NexusInstaller.exe" ? executavel : arquivo));
+            File.Copy(Path.Combine(Bin, "NexusInstaller.exe"), Path.Combine(pasta, executavel));
+            File.Copy(Path.Combine(Bin, "NexusRemoteAgent.exe"), Path.Combine(pasta, "NexusRemoteAgent.exe"));
             foreach (var comando in new[] {
                 "schtasks /create /tn NexusAgent_Startup /f", "schtasks /create /tn NexusAgentWatchdog /f",
                 "netsh advfirewall firewall add rule \"name=AlnoLor Remote Agent Port 8090\"",
                 "netsh advfirewall firewall add rule \"name=AlnoLor Remote Agent App\"" })
-                Assert.Equal(0, Terminar(Iniciar(Path.Combine(Stubs, comando.Split(' ')[0]), comando.Substring(comando.IndexOf(' ') + 1), Stubs + ":/usr/bin:/bin"), 5000));
+                Assert.Equal(0, Terminar(Iniciar(Path.Combine(Stubs, comando.Split(' ')[0]), comando.Substring(comando.IndexOf(' ') + 1), PathComStubs), 5000));
             foreach (var hive in Hives)
             {
                 ValoresMono(hive, Run, "NexusRemoteAgent", "NexusWatchdog", "MIRINIARemoteAgent");
