@@ -334,7 +334,10 @@ namespace NexusInstaller
                 // The trailing backslash is trimmed so the comparison with C:\Windows matches, and
                 // so the quoted path handed to rmdir does not end in a backslash that would escape
                 // the closing quote.
-                if (System.IO.Directory.Exists(currentDir) && !currentDir.Equals(@"C:\Windows", StringComparison.OrdinalIgnoreCase))
+                // Only the agent folder, the one holding NexusRemoteAgent.exe, is deleted: run from any
+                // other folder, such as Downloads, the uninstaller leaves that folder and its files alone.
+                if (System.IO.Directory.Exists(currentDir) && !currentDir.Equals(@"C:\Windows", StringComparison.OrdinalIgnoreCase) &&
+                    System.IO.File.Exists(System.IO.Path.Combine(currentDir, "NexusRemoteAgent.exe")))
                 {
                     try
                     {

@@ -105,20 +105,27 @@ namespace NexusInstaller.Tests
             Assert.False(Directory.Exists(Registro));
         }
 
+        // Run from the agent folder, the uninstaller deletes it; run from another folder, it leaves that one.
         [Theory]
-        [InlineData("NexusInstaller.exe", " /UNINSTALL", "-s")]
-        [InlineData("Desinstalador-Nexus.exe", "-s")]
-        public void DesinstalacaoSilenciosa_RemoveTudoEAPastaDoAgente(string executavel, params string[] argumentos)
+        [InlineData("agente", "NexusInstaller.exe", " /UNINSTALL", "-s")]
+        [InlineData("agente", "Desinstalador-Nexus.exe", "-s")]
+        [InlineData("Downloads", "NexusInstaller.exe", "/uninstall", "-s")]
+        public void DesinstalacaoSilenciosa_RemoveTudoEAPastaDoAgente(string de, string executavel, params string[] argumentos)
         {
-            string pasta = Instalado(executavel);
-            Assert.Equal(0, Terminar(Iniciar(Path.Combine(pasta, executavel), string.Join(" ", argumentos.Select(a => $"\"{a}\"")), PathComStubs), 30000));
+            string pasta = Instalado(executavel), origem = Directory.CreateDirectory(Path.Combine(raiz, de)).FullName;
+            if (origem != pasta)
+            {
+                File.Copy(Path.Combine(pasta, executavel), Path.Combine(origem, executavel));
+                File.WriteAllText(Path.Combine(origem, "relatorio.txt"), "trabalho");
+            }
+            Assert.Equal(0, Terminar(Iniciar(Path.Combine(origem, executavel), string.Join(" ", argumentos.Select(a => $"\"{a}\"")), PathComStubs), 30000));
             Assert.True(agente.WaitForExit(5000));
             Assert.Empty(Arquivos(Path.Combine(Estado, "tasks")));
             Assert.Empty(Arquivos(Path.Combine(Estado, "rules")));
             AssertDesinstalado();
-            var prazo = DateTime.Now.AddSeconds(10);
-            while (Directory.Exists(pasta) && DateTime.Now < prazo) System.Threading.Thread.Sleep(200);
-            Assert.False(Directory.Exists(pasta));
+            var prazo = DateTime.Now.AddSeconds(origem == pasta ? 10 : 4);
+            while (Directory.Exists(origem) && DateTime.Now < prazo) System.Threading.Thread.Sleep(200);
+            Assert.Equal(origem != pasta, Directory.Exists(origem));
         }
 
         [Fact]
