@@ -43,6 +43,9 @@ namespace NexusInstaller
                             form.DrawToBitmap(bmp, new System.Drawing.Rectangle(0, 0, form.Width, form.Height));
                             
                             string outputPath = @"C:\Users\usuario\.gemini\antigravity\brain\b4abb51b-fbb2-420c-a6aa-a19611eabd12\installer_preview.png";
+                            // Where that folder does not exist, the image is saved under its file name
+                            // in the working folder instead of making Save throw.
+                            if (!System.IO.Directory.Exists(System.IO.Path.GetDirectoryName(outputPath))) outputPath = System.IO.Path.GetFileName(outputPath);
                             bmp.Save(outputPath, System.Drawing.Imaging.ImageFormat.Png);
                         }
                         return;
