@@ -168,7 +168,8 @@ namespace NexusInstaller
             }
 
             // Each step has its own catch, so a failure in one removal never stops the later ones.
-            // This outer catch only sees errors thrown outside those blocks.
+            // A failed step is remembered and reported by this outer catch once all steps have run.
+            bool etapaFalhou = false;
             try
             {
                 // 1. Encerrar processos ativos (NexusRemoteAgent, wscript e variações)
@@ -188,7 +189,7 @@ namespace NexusInstaller
                             try { p.Kill(); p.WaitForExit(1500); } catch { }
                         }
                     }
-                    catch { }
+                    catch { etapaFalhou = true; }
                 }
 
                 // 2. Deletar tarefas agendadas do Windows (incluindo nome antigo do cliente para compatibilidade)
@@ -206,7 +207,7 @@ namespace NexusInstaller
                         });
                         if (pSchTask != null) pSchTask.WaitForExit(1500);
                     }
-                    catch { }
+                    catch { etapaFalhou = true; }
                 }
 
                 // 3. Remover regras antigas do Firewall do Windows (inclui nome antigo)
@@ -235,7 +236,7 @@ namespace NexusInstaller
                     });
                     if (pFwNexus3 != null) pFwNexus3.WaitForExit(2000);
                 }
-                catch { }
+                catch { etapaFalhou = true; }
 
                 // 4. Remover entrada de Autorun no Registro do Windows
                 try
@@ -252,7 +253,7 @@ namespace NexusInstaller
                         }
                     }
                 }
-                catch { }
+                catch { etapaFalhou = true; }
 
                 // 4.1. Remover entrada de Autorun no Registro do Windows (HKLM para todos os usuários)
                 try
@@ -268,7 +269,7 @@ namespace NexusInstaller
                         }
                     }
                 }
-                catch { }
+                catch { etapaFalhou = true; }
                 try
                 {
                     // The 64-bit and 32-bit registry views are both cleared, because an uninstall
@@ -284,7 +285,7 @@ namespace NexusInstaller
                         }
                     }
                 }
-                catch { }
+                catch { etapaFalhou = true; }
                 try
                 {
                     using (var baseKey32 = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
@@ -296,7 +297,7 @@ namespace NexusInstaller
                         }
                     }
                 }
-                catch { }
+                catch { etapaFalhou = true; }
                 try
                 {
                     using (var hkcu = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall", true))
@@ -307,7 +308,7 @@ namespace NexusInstaller
                         }
                     }
                 }
-                catch { }
+                catch { etapaFalhou = true; }
 
                 // 5. Remover atalhos de Desktop e Menu Iniciar
                 try
@@ -330,7 +331,7 @@ namespace NexusInstaller
                         System.IO.Directory.Delete(startMenuPath, true);
                     }
                 }
-                catch { }
+                catch { etapaFalhou = true; }
 
                 // 6. Deletar a pasta do agente (Usando um script batch oculto para deletar assincronamente)
                 string currentDir = AppDomain.CurrentDomain.BaseDirectory.TrimEnd('\\');
@@ -354,8 +355,10 @@ namespace NexusInstaller
                             UseShellExecute = false
                         });
                     }
-                    catch { }
+                    catch { etapaFalhou = true; }
                 }
+
+                if (etapaFalhou) throw new Exception("nem todas as etapas da remoção foram concluídas.");
 
                 // This message appears as soon as the delete command has been launched, before the
                 // folder is actually gone.
