@@ -180,8 +180,7 @@ namespace NexusInstaller
                 {
                     try
                     {
-                        var procs = Process.GetProcessesByName(pName);
-                        foreach (var p in procs)
+                        foreach (var p in Process.GetProcessesByName(pName))
                         {
                             // WaitForExit gives each killed process up to 1.5 s to end so it
                             // releases file locks before the folder is deleted. Kill failing, for
@@ -322,8 +321,8 @@ namespace NexusInstaller
                     if (System.IO.File.Exists(lnkPath)) System.IO.File.Delete(lnkPath);
                     if (System.IO.File.Exists(urlPath)) System.IO.File.Delete(urlPath);
 
-                    string programFilesPath = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
-                    string startMenuPath = System.IO.Path.Combine(programFilesPath, "Empresa Modelo");
+                    string programsMenuPath = Environment.GetFolderPath(Environment.SpecialFolder.Programs);
+                    string startMenuPath = System.IO.Path.Combine(programsMenuPath, "Empresa Modelo");
                     if (System.IO.Directory.Exists(startMenuPath))
                     {
                         // The whole start-menu folder is deleted recursively, including anything
